@@ -135,9 +135,9 @@ namespace _2006TORMETROWorldCup_DisplayPatcher
 				try {
 					// Any failure to open or read the installed data file is reported as missing
 					// install files, not as a patch failure.
-					FileStream fs = new FileStream(installDir + m_dataFileName, FileMode.Open, FileAccess.Read);
-					installDataHash = m_md5.ComputeHash(fs);
-					fs.Close();
+					using( FileStream fs = new FileStream(installDir + m_dataFileName, FileMode.Open, FileAccess.Read) ) {
+						installDataHash = m_md5.ComputeHash(fs);
+					}
 				}
 				catch(System.Exception) {
 					String s = String.Format(m_ResourceManager.GetString("missingInstallFiles"), m_ResourceManager.GetString("productName"));
@@ -163,14 +163,14 @@ namespace _2006TORMETROWorldCup_DisplayPatcher
 				File.Delete( installDir + m_dataFileName );
 				// The original was deleted just above, so OpenWrite creates a fresh file and no
 				// old bytes can remain past the new length.
-				FileStream fsNew = File.OpenWrite( installDir + m_dataFileName );
-				Stream s2 = GetPatchDataStream();
-				byte[] b = new byte[s2.Length];
-				// A single Read is assumed to fill the buffer; the cast limits the bundled file to
-				// under 2 GB.
-				s2.Read( b, 0, (int)s2.Length );
-				fsNew.Write( b, 0, (int)s2.Length );
-				fsNew.Close();
+				using( FileStream fsNew = File.OpenWrite( installDir + m_dataFileName ) )
+				using( Stream s2 = GetPatchDataStream() ) {
+					byte[] b = new byte[s2.Length];
+					// A single Read is assumed to fill the buffer; the cast limits the bundled file to
+					// under 2 GB.
+					s2.Read( b, 0, (int)s2.Length );
+					fsNew.Write( b, 0, (int)s2.Length );
+				}
 			}
 			catch(System.Exception e) {
 				String s = String.Format(m_ResourceManager.GetString("unableToApplyPatch"), m_ResourceManager.GetString("productName"));
