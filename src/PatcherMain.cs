@@ -37,16 +37,15 @@ namespace _2006TORMETROWorldCup_DisplayPatcher
 
 			//Find the right string table to use
 			CultureInfo ci = Thread.CurrentThread.CurrentUICulture;
-			string ss = m_StringTableResourceName;
 			string cidn = ci.Name;
 			string[] language = cidn.Split(new Char[] {'-'});
 
 			string rn = null;
 			// Tries the full culture name first, then its language part (e.g. "de-AT" then "de"),
 			// and falls back to the neutral table when neither is embedded.
-			if( rsrcTable.Contains((rn = ss + "-" + cidn) + ".resources") == false ) {
-				if( rsrcTable.Contains((rn = ss + "-" + language[0]) + ".resources") == false ) {
-					rn = ss;
+			if( rsrcTable.Contains((rn = m_StringTableResourceName + "-" + cidn) + ".resources") == false ) {
+				if( rsrcTable.Contains((rn = m_StringTableResourceName + "-" + language[0]) + ".resources") == false ) {
+					rn = m_StringTableResourceName;
 				}
 			}
 
@@ -55,8 +54,7 @@ namespace _2006TORMETROWorldCup_DisplayPatcher
 
 		static private string GetPatcherWindowTitle()
 		{
-			string s = String.Format(m_ResourceManager.GetString("patcherName"), m_ResourceManager.GetString("productName"));
-			return s;
+			return String.Format(m_ResourceManager.GetString("patcherName"), m_ResourceManager.GetString("productName"));
 		}
 
 		static private bool DisplayFirstNotice()
