@@ -37,13 +37,13 @@ namespace _2006TORMETROWorldCup_DisplayPatcher
 
 			//Find the right string table to use
 			CultureInfo ci = Thread.CurrentThread.CurrentUICulture;
-			string cidn = ci.Name;
-			string[] language = cidn.Split(new Char[] {'-'});
+			string cultureName = ci.Name;
+			string[] language = cultureName.Split(new Char[] {'-'});
 
 			string rn = null;
 			// Tries the full culture name first, then its language part (e.g. "de-AT" then "de"),
 			// and falls back to the neutral table when neither is embedded.
-			if( rsrcTable.Contains((rn = m_StringTableResourceName + "-" + cidn) + ".resources") == false ) {
+			if( rsrcTable.Contains((rn = m_StringTableResourceName + "-" + cultureName) + ".resources") == false ) {
 				if( rsrcTable.Contains((rn = m_StringTableResourceName + "-" + language[0]) + ".resources") == false ) {
 					rn = m_StringTableResourceName;
 				}
